@@ -54,6 +54,8 @@ namespace ValheimVisuals
         /// </summary>
         private static readonly SettingsLayout Layout = new()
         {
+            Words = SettingsRussian.Words,
+
             Categories = new[]
             {
                 ("01 - General", null, null,

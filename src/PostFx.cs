@@ -21,7 +21,7 @@ namespace ValheimVisuals
         {
             if (!v.PostFxEnabled) { Restore(); _appliedKey = null; _yieldedBehaviour = null; return; }
             // Reclone when the values change; a replaced behaviour is handled by EnsureClone.
-            string key = $"{v.AaMode}|{v.UseTaaSharpen}:{v.TaaSharpen}|{v.UseTaaMotionBlending}:{v.TaaMotionBlending}|" +
+            string key = $"{v.AaMode}|{v.UseTaaSharpen}:{v.TaaSharpen}|{v.UseTaaMotionBlending}:{v.TaaMotionBlending}|{v.UseTaaStationaryBlending}:{v.TaaStationaryBlending}|" +
                          $"{v.UseTaaSpread}:{v.TaaSpread}|{v.Vignette}:{v.VignetteIntensity}:{v.VignetteSmoothness}:{v.VignetteRoundness}|{v.DisableSsr}|" +
                          $"{v.Ao}|{v.UseAoIntensity}:{v.AoIntensity}|{v.UseAoRadius}:{v.AoRadius}|" +
                          $"{v.AoEvenFar}|{v.UseAoIntensityFar}:{v.AoIntensityFar}|{v.UseAoFarDistance}:{v.AoFarDistance}|" +
@@ -70,7 +70,7 @@ namespace ValheimVisuals
 
         private static void ApplyAntialiasing(PresetValues v)
         {
-            if (v.AaMode == AaMethod.Unchanged) return;
+            if (v.AaMode == AaMethod.Vanilla) return;
             var aa = _clone.antialiasing.settings;
             if (v.AaMode == AaMethod.Fxaa)
             {
@@ -83,6 +83,7 @@ namespace ValheimVisuals
             if (CasSharpen.ReplacesTaaSharpen(v)) aa.taaSettings.sharpen = 0f; // CAS replaces the built-in sharpen
             else if (v.UseTaaSharpen) aa.taaSettings.sharpen = v.TaaSharpen;
             if (v.UseTaaMotionBlending) aa.taaSettings.motionBlending = v.TaaMotionBlending;
+            if (v.UseTaaStationaryBlending) aa.taaSettings.stationaryBlending = v.TaaStationaryBlending;
             if (v.UseTaaSpread) aa.taaSettings.jitterSpread = Mathf.Clamp(v.TaaSpread, 0.1f, 1f);
             _clone.antialiasing.settings = aa;
             _clone.antialiasing.enabled = true;
@@ -129,7 +130,7 @@ namespace ValheimVisuals
 
         private static void ApplyVignette(PresetValues v)
         {
-            if (v.Vignette == EffectOverride.Unchanged) return;
+            if (v.Vignette == EffectOverride.Vanilla) return;
             _clone.vignette.enabled = v.Vignette == EffectOverride.On;
             if (v.Vignette != EffectOverride.On) return;
             var vg = _clone.vignette.settings;

@@ -51,7 +51,7 @@ internal static class Reflections
 
         Suppressed = v.DisableEnvironmentReflections;
         ReflectionBlend.Apply(!Suppressed && v.ReflectionSmoothRefresh, v.ReflectionRefreshSeconds);
-        SkyIntensity.Apply(Suppressed);
+        SkyIntensity.Apply(Suppressed, 0f);
         Realtime.Apply(Suppressed || v.ForceRealtimeProbes, !Suppressed);
 
         if (Suppressed)
@@ -86,7 +86,7 @@ internal static class Reflections
                     Intensities.Add(probe, s);
                 }
 
-                s.Apply(true);
+                s.Apply(true, 0f);
             }
 
             return;

@@ -56,7 +56,7 @@ internal static class RenderScaling
 
     public static void RefreshScale()
     {
-        Auto.Apply(_useScale);
+        Auto.Apply(_useScale, false);
         // The height follows the current Screen.height, and 100 % or more yields uint.MaxValue
         // from ScaleMath.
         Height.Apply(_useScale, ScaleMath.TargetHeight(Screen.height, _percent));

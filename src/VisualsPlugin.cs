@@ -139,7 +139,7 @@ namespace ValheimVisuals
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
             RestoreAll();
             RenderScaling.Shutdown();
             CasSharpen.Shutdown();
