@@ -21,7 +21,7 @@ namespace ValheimVisuals
         {
             if (!v.PostFxEnabled) { Restore(); _appliedKey = null; _yieldedBehaviour = null; return; }
             // Reclone when the values change; a replaced behaviour is handled by EnsureClone.
-            string key = $"{v.AaMode}|{v.UseTaaSharpen}:{v.TaaSharpen}|{v.UseTaaMotionBlending}:{v.TaaMotionBlending}|{v.UseTaaStationaryBlending}:{v.TaaStationaryBlending}|" +
+            string key = $"{v.AaMode}|{CasSharpen.ReplacesTaaSharpen(v)}|{v.UseTaaSharpen}:{v.TaaSharpen}|{v.UseTaaMotionBlending}:{v.TaaMotionBlending}|{v.UseTaaStationaryBlending}:{v.TaaStationaryBlending}|" +
                          $"{v.UseTaaSpread}:{v.TaaSpread}|{v.Vignette}:{v.VignetteIntensity}:{v.VignetteSmoothness}:{v.VignetteRoundness}|{v.DisableSsr}|" +
                          $"{v.Ao}|{v.UseAoIntensity}:{v.AoIntensity}|{v.UseAoRadius}:{v.AoRadius}|" +
                          $"{v.AoEvenFar}|{v.UseAoIntensityFar}:{v.AoIntensityFar}|{v.UseAoFarDistance}:{v.AoFarDistance}|" +

@@ -38,6 +38,7 @@ namespace ValheimVisuals
             UseTaaSharpen = false, TaaSharpen = 0.6f,
             CasEnabled = true, CasSharpness = 0f,
             UseTaaMotionBlending = false, TaaMotionBlending = 0.75f,
+            UseTaaStationaryBlending = true, TaaStationaryBlending = 0.99f,
             Ao = true,
             UseAoIntensity = true, AoIntensity = 0.1f,
             UseAoRadius = false, AoRadius = 0.3f,

@@ -69,11 +69,11 @@ public class UpscaledFrameBuffer : MonoBehaviour
     public static UpscalingAlgorithm m_upscalingAlgorithm = UpscalingAlgorithm.Bilinear;
     public static float m_currentRenderScale = 1f;
 
-    /// <summary>With the auto flag the scene renders at the target height, never above the screen's.</summary>
+    /// <summary>Without the auto flag the scene renders at the target height, never above the screen's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCurrentRenderScale()
     {
-        m_currentRenderScale = m_autoTargetResolution ? Mathf.Min(1f, m_targetResolutionVertical / (float)Screen.height) : 1f;
+        m_currentRenderScale = m_autoTargetResolution ? 1f : Mathf.Min(1f, m_targetResolutionVertical / (float)Screen.height);
     }
 }
 
