@@ -73,8 +73,6 @@ internal class VisualsConfig
         // switches, GrassShadows, GrassShadowDistance, CasSharpen, and the cloud shadow and
         // indirect light switches, which start off.
         var v = Presets.Physical;
-        // A file that isn't there yet is written at this build's defaults: no rung has anything to move.
-        bool fresh = !System.IO.File.Exists(cfg.ConfigFilePath);
 
         // ----- General -----
         Enabled = Bind(cfg, "General", "Enabled", true,
@@ -113,7 +111,7 @@ internal class VisualsConfig
 
         // Runs last, once every section entry exists, because its rungs read and assign those
         // entries and it finishes by saving the whole file.
-        AdoptNewDefaults(cfg, fresh);
+        AdoptNewDefaults(cfg);
     }
 
     /// <summary>
@@ -121,7 +119,7 @@ internal class VisualsConfig
     /// known older default, so a value the player chose by hand stays; whatever was moved is logged in one line.
     /// Afterwards the file is stamped with <see cref="DefaultsVersion"/>.
     /// </summary>
-    private void AdoptNewDefaults(ConfigFile cfg, bool fresh)
+    private void AdoptNewDefaults(ConfigFile cfg)
     {
         // Raw definition lookup without binding: a bind here would write an entry into every pre-schema
         // file, so the file could no longer be told apart from one that was already stamped.
@@ -140,9 +138,8 @@ internal class VisualsConfig
             var orphaned = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(cfg)
                                as Dictionary<ConfigDefinition, string>;
             // last is the highest defaults rung this file has already taken. At 0 every rung below
-            // runs, which is what happens to an existing file with neither the legacy marker nor a
-            // stamp; a new file has taken them all.
-            int last = fresh ? DefaultsVersion : 0;
+            // runs, which is what happens to a file with neither the legacy marker nor a stamp.
+            int last = 0;
             if (orphaned != null && orphaned.TryGetValue(legacy, out var legacyText))
             {
                 // A legacy value that doesn't parse as an integer leaves last at 0, and the entry
