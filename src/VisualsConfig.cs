@@ -70,7 +70,7 @@ internal class VisualsConfig
     {
         // Most defaults are read from this preset, so a fresh file is written with the values
         // Presets.Physical holds. A handful of entries use literal defaults instead: most section
-        // switches, GrassShadows, GrassShadowDistance, CasSharpen, and the cloud shadow and
+        // switches, GrassShadows, GrassShadowDistance, CasSharpen, AmbientOcclusion, and the cloud shadow and
         // indirect light switches, which start off.
         var v = Presets.Physical;
 
@@ -940,7 +940,7 @@ internal class VisualsConfig
 
             // Defaults to the preset's Ao. In Compose it can only switch occlusion off, and rung 5
             // of the ladder turns it off in every file below 5.
-            AmbientOcclusion = Bind(cfg, "PostFx", "AmbientOcclusion", p.Ao,
+            AmbientOcclusion = Bind(cfg, "PostFx", "AmbientOcclusion", false,
                 "Configure and enable the post-processing ambient occlusion. Defaults use Medium samples with downsampling. " +
                 "Off (default) leaves it as the game's profile has it: off. The game's SSAO setting is a different " +
                 "occlusion (Amplify Occlusion), not this one.");

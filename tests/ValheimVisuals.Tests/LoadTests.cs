@@ -17,6 +17,7 @@ namespace ValheimVisuals.Tests
                 Assert.Contains("[" + section + "]", file);
             Assert.Contains("DefaultsVersion = 5", file);
             Assert.Contains("Distance = 300", file);
+            Assert.DoesNotContain("new defaults taken", game.Log); // a new file is already at them
 
             Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(GraphicsSettingsManager).GetMethod("ApplyQualitySettings")).Postfixes);
             Assert.Equal(300f, QualitySettings.shadowDistance);

@@ -14,7 +14,7 @@ namespace ValheimVisuals.Tests
         public void PostFx_ClonesTheProfile_LetsTheGameEditTheOriginal_AndGivesItBack()
         {
             using var game = new Game(Stamp + "[PostFx]\nUseTaaSharpen = true\nTaaSharpen = 0.4\nUseTaaMotionBlending = true\n" +
-                                      "TaaMotionBlending = 0.5\nUseTaaSpread = true\nTaaSpread = 0.6\nVignette = On\nSsrEnabled = true\n").Load();
+                                      "TaaMotionBlending = 0.5\nUseTaaSpread = true\nTaaSpread = 0.6\nVignette = On\nSsrEnabled = true\nAmbientOcclusion = true\n").Load();
 
             PostProcessingProfile clone = Shown(game);
             Assert.NotSame(game.Profile, clone);
