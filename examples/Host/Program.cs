@@ -68,6 +68,8 @@ smoke.SetFloat("_Translucency", 0.5f);
 smoke.SetFloat("_InvFade", 1f);
 
 // The loader.
+string file = System.IO.Path.Combine(Paths.ConfigPath, VisualsPlugin.Guid + ".cfg");
+Console.WriteLine((System.IO.File.Exists(file) ? "reading " : "writing ") + file);
 VisualsPlugin plugin = new GameObject("BepInEx_Manager").AddComponent<VisualsPlugin>();
 
 // A few frames: the engine steps its behaviours, then the main camera renders.
@@ -86,6 +88,7 @@ Console.WriteLine($"surfaces: anisotropic {QualitySettings.anisotropicFiltering}
                   $"mipmap limit {QualitySettings.globalTextureMipmapLimit}, streaming budget {QualitySettings.streamingMipmapsMemoryBudget}");
 Console.WriteLine($"terrain colours: {terrain.GetComponent<MeshFilter>().sharedMesh.GetVertexAttributeFormat(VertexAttribute.Color)}");
 Console.WriteLine($"profile: {profile.name}, AA {profile.antialiasing.settings.method} (sharpen {profile.antialiasing.settings.taaSettings.sharpen}, " +
+                  $"stationary blending {profile.antialiasing.settings.taaSettings.stationaryBlending}, " +
                   $"spread {profile.antialiasing.settings.taaSettings.jitterSpread}), vignette {profile.vignette.enabled} {profile.vignette.settings.intensity}");
 Console.WriteLine($"depth of field: max blur {dof.maxBlurSize}, focal size {dof.focalSize}, aperture {dof.aperture}, samples {dof.blurSampleCount}");
 Console.WriteLine($"grass: distance {ClutterSystem.instance.m_distance}");
