@@ -938,8 +938,8 @@ internal class VisualsConfig
                 "Does nothing while the camera turns or moves.",
                 0.8f, 0.99f);
 
-            // Defaults to the preset's Ao. In Compose it can only switch occlusion off, and rung 5
-            // of the ladder turns it off in every file below 5.
+            // A literal false default, as the description says: off. In Compose it can only switch
+            // occlusion off, and rung 5 of the ladder turns it off in every file below 5.
             AmbientOcclusion = Bind(cfg, "PostFx", "AmbientOcclusion", false,
                 "Configure and enable the post-processing ambient occlusion. Defaults use Medium samples with downsampling. " +
                 "Off (default) leaves it as the game's profile has it: off. The game's SSAO setting is a different " +
