@@ -40,11 +40,11 @@ internal static class ScreenShadowDispatch
         int lightX = (int)(lightCoordinate[0] + 0.5f);
         int lightY = (int)(lightCoordinate[1] + 0.5f);
 
-        // These are offsets from the light pixel to one pixel past each edge: top and right along
-        // x, left and bottom along y. A centred light on 1920x1080 gives top, left, right and
+        // These are offsets from the light pixel to one pixel past each edge: left and right along
+        // x, top and bottom along y. A centred light on 1920x1080 gives left, top, right and
         // bottom of -961, -541, 961, 541.
-        int top = -1 - lightX;
-        int left = -(height + 1 - lightY);
+        int left = -1 - lightX;
+        int top = -(height + 1 - lightY);
         int right = width + 1 - lightX;
         int bottom = -(-1 - lightY);
 
@@ -54,10 +54,10 @@ internal static class ScreenShadowDispatch
             bool axis = quadrant == 0 || quadrant == 3;
             // Bit 0 of quadrant picks the x side and bit 1 the y side. In the centred example,
             // quadrant 0 gives x1 = (961 + 63) / 64 = 16 and y1 = (541 + 127) / 64 = 10.
-            int x0 = Math.Max(0, (quadrant & 1) != 0 ? top : -right) / WaveSize;
-            int y0 = Math.Max(0, (quadrant & 2) != 0 ? left : -bottom) / WaveSize;
-            int x1 = Math.Max(0, ((quadrant & 1) != 0 ? right : -top) + WaveSize * (axis ? 1 : 2) - 1) / WaveSize;
-            int y1 = Math.Max(0, ((quadrant & 2) != 0 ? bottom : -left) + WaveSize * (axis ? 2 : 1) - 1) / WaveSize;
+            int x0 = Math.Max(0, (quadrant & 1) != 0 ? left : -right) / WaveSize;
+            int y0 = Math.Max(0, (quadrant & 2) != 0 ? top : -bottom) / WaveSize;
+            int x1 = Math.Max(0, ((quadrant & 1) != 0 ? right : -left) + WaveSize * (axis ? 1 : 2) - 1) / WaveSize;
+            int y1 = Math.Max(0, ((quadrant & 2) != 0 ? bottom : -top) + WaveSize * (axis ? 2 : 1) - 1) / WaveSize;
 
             if (x1 - x0 <= 0 || y1 - y0 <= 0) continue;
 
@@ -74,9 +74,9 @@ internal static class ScreenShadowDispatch
                 OffsetY = ((quadrant & 2) != 0 ? -y1 : y0) + second,
             };
 
-            int corner = top - left;
-            if (quadrant == 1) corner = right + left;
-            if (quadrant == 2) corner = -top - bottom;
+            int corner = left - top;
+            if (quadrant == 1) corner = right + top;
+            if (quadrant == 2) corner = -left - bottom;
             if (quadrant == 3) corner = -right + bottom;
             // Rounds up to whole tiles; the centred example gives -420, so quadrant 0 is not
             // split.
