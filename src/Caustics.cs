@@ -19,8 +19,7 @@ namespace ValheimVisuals
         private const string ShaderAsset = "Assets/Shaders/Caustics.shader";
         private const string FieldShaderAsset = "Assets/Shaders/CausticsField.shader";
         /// <summary>
-        /// Sent to the shader as the third component of _VV_Water. It also stands in as the wind
-        /// intensity when no environment manager exists, giving SlopeFor(0.3) = 0.055.
+        /// Sent to the shader as the third component of _VV_Water.
         /// </summary>
         private const float FadeInDepth = 0.3f;
         /// <summary>
@@ -48,7 +47,7 @@ namespace ValheimVisuals
         private const int Ripples = 24;
 
         /// <summary>
-        /// One depth per field layer drawn in BuildField. Each depth is divided by the sharpness to
+        /// One depth per field layer drawn in BuildField. Each depth is divided by the size to
         /// form that layer's offset, and the whole vector is also published as _VW_FieldDepths.
         /// </summary>
         internal static readonly Vector4 Depths = new(0.5f, 1.2f, 2.5f, 5f);
@@ -103,7 +102,7 @@ namespace ValheimVisuals
         /// </summary>
         private static int _builtFor = -1;
         /// <summary>
-        /// Sharpness the field was last built with. A change forces BuildField, because the layer
+        /// Size the field was last built with. A change forces BuildField, because the layer
         /// offsets depend on it.
         /// </summary>
         private static float _builtSize = -1f;
@@ -210,16 +209,16 @@ namespace ValheimVisuals
         // 481 x 481 vertices exceed the 16-bit index limit, hence 32-bit indices.
         internal static Mesh BuildGrid()
         {
-            const int Ray = GridCells + 1;
+            const int Side = GridCells + 1;
             const float Size = 1f + 2f * Margin;
-            var vertices = new Vector3[Ray * Ray];
-            for (var y = 0; y < Ray; y++)
+            var vertices = new Vector3[Side * Side];
+            for (var y = 0; y < Side; y++)
             {
-                for (var x = 0; x < Ray; x++)
+                for (var x = 0; x < Side; x++)
                 {
                     // Vertex x runs from -0.15 at x = 0 to 1.15 at x = 480, in steps of 1.3 / 480.
                     // Rows work the same in y.
-                    vertices[y * Ray + x] = new Vector3(
+                    vertices[y * Side + x] = new Vector3(
                         -Margin + Size * x / GridCells,
                         -Margin + Size * y / GridCells,
                         0f);
@@ -233,16 +232,16 @@ namespace ValheimVisuals
             {
                 for (var i = 0; i < GridCells; i++)
                 {
-                    var v = j * Ray + i;
+                    var v = j * Side + i;
                     // The first triangle uses the cell's lower-left, upper-left and lower-right
                     // corners. The second uses lower-right, upper-left and upper-right, so the two
                     // share the diagonal with the same winding.
                     indices[n++] = v;
-                    indices[n++] = v + Ray;
+                    indices[n++] = v + Side;
                     indices[n++] = v + 1;
                     indices[n++] = v + 1;
-                    indices[n++] = v + Ray;
-                    indices[n++] = v + Ray + 1;
+                    indices[n++] = v + Side;
+                    indices[n++] = v + Side + 1;
                 }
             }
 
@@ -327,14 +326,14 @@ namespace ValheimVisuals
             // commands and does not add to them.
             _fieldDraw.Clear();
             _fieldDraw.SetRenderTarget(_field);
-            for (var phase = 0; phase < repeats; phase++)
+            for (var r = 0; r < repeats; r++)
             {
                 // Each repeat clears colour only, because the field has no depth buffer.
                 _fieldDraw.ClearRenderTarget(false, true, Color.clear);
                 for (var layer = 0; layer < 4; layer++)
                 {
                     // The layer index is also the shader pass number. The offset's z is depth over
-                    // size, so layer 2 at sharpness 2 gets 2.5 / 2 = 1.25.
+                    // size, so layer 2 at size 2 gets 2.5 / 2 = 1.25.
                     var block = new MaterialPropertyBlock();
                     block.SetVector(OffsetId, new Vector4(0f, 0f, Depths[layer] / size, 0f));
                     _fieldDraw.DrawMesh(_grid, Matrix4x4.identity, _fieldMaterial, 0, layer, block);
@@ -375,32 +374,32 @@ namespace ValheimVisuals
                 return;
             }
 
-            // The size is floored at 0.5, so the tiling 1 / sharpness is at most 2 and the Omega
+            // The size is floored at 0.5, so the tiling 1 / size is at most 2 and the Omega
             // division never sees zero.
-            var sharpness = Mathf.Max(0.5f, _v.CausticsSize);
+            var size = Mathf.Max(0.5f, _v.CausticsSize);
 
             // Shader pass: 2 for the debug view, 1 without HDR, 0 otherwise.
-            var layerCount = DebugView ? 2 : cam.allowHDR ? 0 : 1;
+            var pass = DebugView ? 2 : cam.allowHDR ? 0 : 1;
             var repeats = Mathf.Max(1, Repeats);
             // Folds pass and repeats into one key: HDR with one repeat gives 4, non-HDR gives 5,
             // and debug with two repeats gives 10. Pairs never collide, because the pass is below
             // 4.
-            var projection = layerCount + 4 * repeats;
+            var key = pass + 4 * repeats;
 
             // Rebuild the command buffers only when the pass, repeats or size change.
-            if (projection != _builtFor || sharpness != _builtSize)
+            if (key != _builtFor || size != _builtSize)
             {
-                _builtFor = projection;
-                _builtSize = sharpness;
+                _builtFor = key;
+                _builtSize = size;
 
-                BuildField(sharpness, repeats);
+                BuildField(size, repeats);
 
                 _draw.Clear();
                 // Each repeat blits the full screen onto the camera target with the chosen pass.
                 for (var r = 0; r < repeats; r++)
                 {
                     _draw.Blit(Texture2D.blackTexture, BuiltinRenderTextureType.CameraTarget,
-                               _material, layerCount);
+                               _material, pass);
                 }
                 // This is recorded after the blits, so the mask copied from the sun counts for
                 // this draw only, and each frame starts invalid until the sun's copy sets it
@@ -409,17 +408,17 @@ namespace ValheimVisuals
             }
 
             // Deep-water dispersion ω = sqrt(g·k). The wave number is the lattice length divided
-            // by sharpness, so a larger pattern moves more slowly.
+            // by size, so a larger pattern moves more slowly.
             for (var i = 0; i < Ripples; i++)
             {
                 // g * 2 pi
                 Omega[i] = Math.Sqrt(61.638047863431744
                                      * Math.Sqrt(Waves[i].x * Waves[i].x
-                                                 + Waves[i].y * Waves[i].y) / sharpness);
+                                                 + Waves[i].y * Waves[i].y) / size);
             }
             // Scales the amplitudes so the RMS slope of the sum matches the wind target; at full
             // wind the factor is 0.09 / BaseSlope.
-            var factor = SlopeFor(EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : FadeInDepth)
+            var factor = SlopeFor(EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.3f)
                          / BaseSlope(Waves);
             for (var i = 0; i < Ripples; i++)
             {
@@ -445,7 +444,7 @@ namespace ValheimVisuals
                                                     FadeInDepth, FarDistance));
             GameWaterSurface.Bind(_material, cam.transform.position);
             // Tiling, strength and colour split.
-            _material.SetVector(PatternId, new Vector4(1f / sharpness, 0f, _v.CausticsStrength,
+            _material.SetVector(PatternId, new Vector4(1f / size, 0f, _v.CausticsStrength,
                 _v.CausticsColourSplit));
             // The sun's own light, so a dimmer evening fades with it.
             _material.SetVector(SunColorId, light);
