@@ -16,10 +16,6 @@ namespace ValheimVisuals
     internal static class CloudShadows
     {
         private const string ShaderAsset = "Assets/Shaders/CloudShadows.shader";
-        /// <summary>
-        /// The log in UpdateProfile reads entries 16 and 32 as the half-way and rim heights, which
-        /// holds for 33 samples.
-        /// </summary>
         internal const int ProfileSamples = 33;
 
         private static readonly int CloudShadowId = Shader.PropertyToID("_VV_CloudShadow");
@@ -143,9 +139,9 @@ namespace ValheimVisuals
             var rain = live && material.HasProperty(RainId) ? material.GetFloat(RainId) : 0f;
             // Strength 0.8 with rain 0.5 gives 0.4. Full rain or zero strength drops below 0.001
             // and stops drawing.
-            var modded = Mathf.Clamp01(_v.CloudShadowStrength) * (1f - Mathf.Clamp01(rain));
+            var strength = Mathf.Clamp01(_v.CloudShadowStrength) * (1f - Mathf.Clamp01(rain));
 
-            if (!live || modded <= 1e-3f)
+            if (!live || strength <= 1e-3f)
             {
                 Stop();
                 return;
@@ -180,7 +176,7 @@ namespace ValheimVisuals
             _material.SetVector(DomeSpanId, new Vector4(scale.y, center.y + scale.y * _profileTop,
                                                         center.y + scale.y * _profileBottom, 0));
             _material.SetFloatArray(ProfileId, Profile);
-            _material.SetVector(CloudShadowId, new Vector4(modded, 0, 0, 0));
+            _material.SetVector(CloudShadowId, new Vector4(strength, 0, 0, 0));
 
             var repeats = Mathf.Max(1, Repeats);
             // After Stop sets 0, any count of 1 or more triggers a re-record.
@@ -240,8 +236,8 @@ namespace ValheimVisuals
 
             VisualsPlugin.Log.LogInfo($"[cloud shadows] cloud dome {mesh.name}: " +
                                       $"{mesh.vertexCount} vertices, height {Profile[0]:F3} in " +
-                                      $"the middle, {Profile[16]:F3} half way, {Profile[32]:F3} at " +
-                                      "the rim (mesh units).");
+                                      $"the middle, {Profile[ProfileSamples / 2]:F3} half way, " +
+                                      $"{Profile[ProfileSamples - 1]:F3} at the rim (mesh units).");
         }
 
         private static void Stop()
