@@ -35,7 +35,7 @@ namespace ValheimVisuals
         internal static int Repeats = 1;
 
         // Forces the per-pixel march even where compute shaders are available.
-        internal static bool Marcher;
+        internal static bool ForceMarch;
 
         private static readonly int ContactId = Shader.PropertyToID("_VV_Contact");
 
@@ -173,7 +173,7 @@ namespace ValheimVisuals
         private static void Frame(Camera cam, Light sun)
         {
             int repeats = Mathf.Max(1, Repeats);
-            bool tracedOnGpu = !Marcher && _compute != null;
+            bool tracedOnGpu = !ForceMarch && _compute != null;
             // Odd keys mean the compute trace, and the rest of the key encodes the repeat count.
             // Compute with 2 repeats gives 5, the march with 2 gives 4, and compute with 1 gives
             // 3, so no two setups share a key.
@@ -184,7 +184,7 @@ namespace ValheimVisuals
                 _builtFor = build;
                 _draw.Clear();
 
-                for (int pass = 0; pass < repeats; pass++)
+                for (int r = 0; r < repeats; r++)
                 {
                     // Uses pass 1 with the compute trace and pass 0 for the per-pixel march. The
                     // black texture only serves as Blit's source; the destination is the target
@@ -281,7 +281,7 @@ namespace ValheimVisuals
             // write to it here.
             _prepare.SetComputeTextureParam(_compute, _kernel, OutId, OutId);
 
-            for (int pass = 0; pass < repeats; pass++)
+            for (int r = 0; r < repeats; r++)
             {
                 _prepare.SetRenderTarget(OutId);
                 _prepare.ClearRenderTarget(clearDepth: false, clearColor: true, Color.white);

@@ -39,17 +39,17 @@ namespace ValheimVisuals.Tests
         [InlineData(true, false)]
         [InlineData(false, false)]
         [InlineData(true, true)]
-        public void ContactShadows_TraceThenBlitIntoTheSunMask(bool compute, bool marcher)
+        public void ContactShadows_TraceThenBlitIntoTheSunMask(bool compute, bool forceMarch)
         {
             using var game = new Game();
             SystemInfo.supportsComputeShaders = compute;
-            ContactShadows.Marcher = marcher;
+            ContactShadows.ForceMarch = forceMarch;
             try
             {
                 game.Load();
                 var trace = Pass(game.Camera.GetCommandBuffers(CameraEvent.BeforeLighting), "contact shadows");
                 var mask = Pass(game.Sun.GetCommandBuffers(LightEvent.AfterScreenspaceMask), "contact shadows");
-                bool traced = compute && !marcher;
+                bool traced = compute && !forceMarch;
 
                 Assert.Equal(traced, Calls(trace, "DispatchCompute").Length > 0);
                 Assert.Equal(traced ? 1 : 0, (int)Assert.Single(Calls(mask, "Blit"))[3]);
@@ -58,7 +58,7 @@ namespace ValheimVisuals.Tests
             }
             finally
             {
-                ContactShadows.Marcher = false;
+                ContactShadows.ForceMarch = false;
             }
         }
 
