@@ -65,8 +65,8 @@ internal static class Reflections
             Dead.Clear();
             foreach (KeyValuePair<ReflectionProbe, OwnedSetting<float>> pair in Intensities)
             {
-                // The cast uses Unity's equality, which reports destroyed objects as null.
-                if ((Object)pair.Key == null) Dead.Add(pair.Key);
+                // Unity's equality reports destroyed objects as null.
+                if (pair.Key == null) Dead.Add(pair.Key);
             }
 
             foreach (ReflectionProbe d in Dead) Intensities.Remove(d);
@@ -108,7 +108,7 @@ internal static class Reflections
             FindObjectsSortMode.None);
         foreach (ReflectionProbe probe in probes)
         {
-            if (probe == null || (Object)probe == ReflectionBlend.Display) continue;
+            if (probe == null || probe == ReflectionBlend.Display) continue;
             if (!Original.ContainsKey(probe)) Original[probe] = probe.resolution;
             // Probes already at the target are not re-rendered, so repeated Apply calls cost no
             // renders.
@@ -125,7 +125,7 @@ internal static class Reflections
         // When the instance changes, the previous one gets its values back and the new one's
         // interval and transition are captured once.
         ReflectionUpdate current = ReflectionUpdate.instance;
-        if ((Object)current != _timed)
+        if (current != _timed)
         {
             RestoreTiming();
             _timed = current;
@@ -146,7 +146,7 @@ internal static class Reflections
 
     private static void RestoreTiming()
     {
-        if ((Object)_timed != null)
+        if (_timed != null)
         {
             _timed.m_interval = _intervalWas;
             _timed.m_transitionDuration = _transitionWas;
@@ -171,7 +171,7 @@ internal static class Reflections
     {
         foreach (KeyValuePair<ReflectionProbe, OwnedSetting<float>> pair in Intensities)
         {
-            if ((Object)pair.Key != null) pair.Value.Restore();
+            if (pair.Key != null) pair.Value.Restore();
         }
 
         Intensities.Clear();
