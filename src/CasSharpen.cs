@@ -39,23 +39,21 @@ namespace ValheimVisuals {
                 VisualsPlugin.Log.LogWarning("[sharpen] shader unavailable on this platform; TAA keeps its own sharpen.");
                 return false;
             }
-            var mat = new Material(shader) {
+            _material = new Material(shader) {
                 name = "ValheimVisuals CasSharpen",
                 hideFlags = HideFlags.HideAndDontSave,
             };
-            _material = mat;
-            var pass = new ScreenPass("contrast-adaptive sharpen", 50) {
+            _pass = new ScreenPass("contrast-adaptive sharpen", 50) {
                 Frame = Frame,
             };
-            var draw = pass.OnCamera(CameraEvent.AfterImageEffects);
+            var draw = _pass.OnCamera(CameraEvent.AfterImageEffects);
 
             draw.GetTemporaryRT(SourceId, -1, -1, 0, FilterMode.Point);
             draw.Blit(BuiltinRenderTextureType.CameraTarget, SourceId);
-            draw.Blit(SourceId, BuiltinRenderTextureType.CameraTarget, mat, 0);
+            draw.Blit(SourceId, BuiltinRenderTextureType.CameraTarget, _material, 0);
             draw.ReleaseTemporaryRT(SourceId);
 
-            _pass = pass;
-            ScreenPasses.Register(pass);
+            ScreenPasses.Register(_pass);
             return true;
         }
 

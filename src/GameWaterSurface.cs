@@ -29,12 +29,12 @@ namespace ValheimVisuals
         /// <summary>
         /// Read by reflection. If the field is not found this is null, and every depth stays 0.
         /// </summary>
-        private static readonly FieldInfo NormalizedDepth = HarmonyLib.AccessTools.Field(typeof(WaterVolume), "m_normalizedDepth");
+        private static readonly FieldInfo NormalizedDepth = AccessTools.Field(typeof(WaterVolume), "m_normalizedDepth");
 
-        private static readonly int DepthId = UnityEngine.Shader.PropertyToID("_VV_ZoneDepth");
-        private static readonly int AreaId = UnityEngine.Shader.PropertyToID("_VV_ZoneDepthArea");
-        private static readonly int TimeId = UnityEngine.Shader.PropertyToID("_VV_WaterTime");
-        private static readonly int WaterTimeId = UnityEngine.Shader.PropertyToID("_WaterTime");
+        private static readonly int DepthId = Shader.PropertyToID("_VV_ZoneDepth");
+        private static readonly int AreaId = Shader.PropertyToID("_VV_ZoneDepthArea");
+        private static readonly int TimeId = Shader.PropertyToID("_VV_WaterTime");
+        private static readonly int WaterTimeId = Shader.PropertyToID("_WaterTime");
 
         private static Texture2D _texture;
         private static readonly float[] Depths = new float[Corners * Corners];
@@ -86,15 +86,14 @@ namespace ValheimVisuals
         {
             if (_texture == null)
             {
-                Texture2D texture = new Texture2D(Corners, Corners, TextureFormat.RFloat, false, true)
+                _texture = new Texture2D(Corners, Corners, TextureFormat.RFloat, false, true)
                 {
                     name = "ValheimVisuals zone depths"
                 };
 
-                texture.filterMode = FilterMode.Bilinear;
-                texture.wrapMode = TextureWrapMode.Clamp;
-                texture.hideFlags = HideFlags.HideAndDontSave;
-                _texture = texture;
+                _texture.filterMode = FilterMode.Bilinear;
+                _texture.wrapMode = TextureWrapMode.Clamp;
+                _texture.hideFlags = HideFlags.HideAndDontSave;
             }
 
             // Rounds to the nearest zone centre, since zones are centred on multiples of the zone

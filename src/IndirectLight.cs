@@ -48,10 +48,9 @@ namespace ValheimVisuals
                 VisualsPlugin.Log.LogWarning("[indirect light] shader unavailable on this platform; it stays off.");
                 return false;
             }
-            Material material = new Material(shader);
-            material.name = "ValheimVisuals IndirectLight";
-            material.hideFlags = HideFlags.HideAndDontSave;
-            _material = material;
+            _material = new Material(shader);
+            _material.name = "ValheimVisuals IndirectLight";
+            _material.hideFlags = HideFlags.HideAndDontSave;
 
             _pass = new ScreenPass("indirect light", 30) { Frame = Frame };
             _draw = _pass.OnCamera(CameraEvent.AfterLighting);

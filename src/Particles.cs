@@ -9,7 +9,7 @@ namespace ValheimVisuals
     // qualifying.
     internal static class Particles
     {
-        private static readonly Dictionary<Material, Particles.Saved> Original = new Dictionary<Material, Particles.Saved>();
+        private static readonly Dictionary<Material, Saved> Original = new Dictionary<Material, Saved>();
         private static readonly List<Material> Fresh = new List<Material>();
         private static readonly int TranslucencyId = Shader.PropertyToID("_Translucency");
         private static readonly int WrappedDiffuseId = Shader.PropertyToID("_WrappedDiffuse");
