@@ -58,14 +58,13 @@ internal static class SettingsRussian
         // at the string's length returns an empty string.
         string key = id.Substring(slash + 1);
         // Title and description requests read the same tuple and differ only in which half they
-        // return. Item1 is the short on-screen name and Item2 the hover tip, matching the Title
-        // and Tip names of the tuple type. A missing Settings key returns null here and never
-        // falls through to Other, so a title/ or description/ key can never pick up a tab or
-        // option label. Settings reuses short names like Enabled across sections, which is why the
-        // full Section/Name key is needed to tell them apart.
+        // return: Title is the short on-screen name and Tip the hover tip. A missing Settings key
+        // returns null here and never falls through to Other, so a title/ or description/ key can
+        // never pick up a tab or option label. Settings reuses short names like Enabled across
+        // sections, which is why the full Section/Name key is needed to tell them apart.
         if (kind == "title" || kind == "description")
             return Settings.TryGetValue(key, out var text)
-                ? (kind == "title" ? text.Item1 : text.Item2)
+                ? (kind == "title" ? text.Title : text.Tip)
                 : null;
         // Every other prefix is matched against Other using the whole id, prefix and all.
         // option/Low finds its entry, while a bare Low would have returned null earlier for
