@@ -22,7 +22,7 @@ namespace ValheimVisuals
         internal static ManualLogSource Log;
         internal static VisualsConfig Cfg;
         private static bool _dirty;
-        private float _nextProbeSweepAt;
+        private float _nextSweepAt;
         private float _nextCameraCheckAt;
         private Harmony _harmony;
 
@@ -56,9 +56,9 @@ namespace ValheimVisuals
             // Every five seconds the settings the game may take back are reapplied and
             // trees that are gone are dropped. Materials and particles are skipped while
             // their Apply would only restore.
-            if (Cfg.Enabled.Value && Time.realtimeSinceStartup >= _nextProbeSweepAt)
+            if (Cfg.Enabled.Value && Time.realtimeSinceStartup >= _nextSweepAt)
             {
-                _nextProbeSweepAt = Time.realtimeSinceStartup + 5f;
+                _nextSweepAt = Time.realtimeSinceStartup + 5f;
                 PresetValues v = ValheimWaterBridge.Yield(WeatherOverhaulBridge.Yield(Cfg.Compose(Presets.Get(_preset))));
                 Reflections.Apply(v);
                 LodTuning.Prune();
