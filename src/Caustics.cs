@@ -209,16 +209,16 @@ namespace ValheimVisuals
         // 481 x 481 vertices exceed the 16-bit index limit, hence 32-bit indices.
         internal static Mesh BuildGrid()
         {
-            const int Side = GridCells + 1;
+            const int Row = GridCells + 1;
             const float Size = 1f + 2f * Margin;
-            var vertices = new Vector3[Side * Side];
-            for (var y = 0; y < Side; y++)
+            var vertices = new Vector3[Row * Row];
+            for (var y = 0; y < Row; y++)
             {
-                for (var x = 0; x < Side; x++)
+                for (var x = 0; x < Row; x++)
                 {
                     // Vertex x runs from -0.15 at x = 0 to 1.15 at x = 480, in steps of 1.3 / 480.
                     // Rows work the same in y.
-                    vertices[y * Side + x] = new Vector3(
+                    vertices[y * Row + x] = new Vector3(
                         -Margin + Size * x / GridCells,
                         -Margin + Size * y / GridCells,
                         0f);
@@ -232,16 +232,16 @@ namespace ValheimVisuals
             {
                 for (var i = 0; i < GridCells; i++)
                 {
-                    var v = j * Side + i;
+                    var v = j * Row + i;
                     // The first triangle uses the cell's lower-left, upper-left and lower-right
                     // corners. The second uses lower-right, upper-left and upper-right, so the two
                     // share the diagonal with the same winding.
                     indices[n++] = v;
-                    indices[n++] = v + Side;
+                    indices[n++] = v + Row;
                     indices[n++] = v + 1;
                     indices[n++] = v + 1;
-                    indices[n++] = v + Side;
-                    indices[n++] = v + Side + 1;
+                    indices[n++] = v + Row;
+                    indices[n++] = v + Row + 1;
                 }
             }
 
